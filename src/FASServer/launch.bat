@@ -1,0 +1,2 @@
+#!/bin/sh
+exec mono FASServer.exe < /dev/null
