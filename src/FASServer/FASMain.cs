@@ -105,7 +105,7 @@ namespace FAS
             Output.WriteLine("Starte Management Server...");
 
             BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider();
-            provider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+            provider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
             Hashtable ht = new Hashtable();
             ht["port"] = 43333;
@@ -184,9 +184,19 @@ namespace FAS
                 if (Path.GetFileName(files[j]) != "PluginBase.dll" && Path.GetFileName(files[j]) != "ManagementLib.dll")
                     pluginname = files[j];
 
-                Assembly loadedAssembly = Assembly.LoadFile(Path.Combine(System.Windows.Forms.Application.StartupPath, pluginname));
+                Assembly loadedAssembly;
+                Type[] myAssemblyTypes;
+                try
+                {
+                    loadedAssembly = Assembly.LoadFile(Path.Combine(System.Windows.Forms.Application.StartupPath, pluginname));
 
-                Type[] myAssemblyTypes = loadedAssembly.GetTypes();
+                    myAssemblyTypes = loadedAssembly.GetTypes();
+                }
+                catch (Exception ex)
+                {
+                    Output.WriteLine("Error: " + ex.ToString());
+                    continue;
+                }
 
                 for (int i = 0; i < myAssemblyTypes.Length; i++)
                 {

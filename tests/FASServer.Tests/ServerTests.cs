@@ -78,6 +78,7 @@ namespace FAS
         {
             string management = Path.Combine(_dir, "Management.xml"), config = Path.Combine(_dir, "FAS.ExamplePlugin.xml");
             File.Delete(management);
+            File.WriteAllText(Path.Combine(_dir, "plugin_Broken.dll"), "kein Plugin");
             string output = RunUntilEnter();
             Assert.Contains("Lade Plugin FAS.ExamplePlugin auf Port 0...", output);
             Assert.Contains("Plugin FAS.ExamplePlugin nicht aktiviert!", output);
