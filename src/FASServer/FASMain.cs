@@ -188,7 +188,7 @@ namespace FAS
                 Type[] myAssemblyTypes;
                 try
                 {
-                    loadedAssembly = Assembly.LoadFile(Path.Combine(System.Windows.Forms.Application.StartupPath, pluginname));
+                    loadedAssembly = Assembly.LoadFile(Path.Combine(Application.StartupPath, pluginname));
 
                     myAssemblyTypes = loadedAssembly.GetTypes();
                 }
